@@ -178,14 +178,6 @@ namespace Ets2Overlay
         }
     }
 
-    public class Modul
-    {
-        public string Name;
-        public string Anker;
-        public System.Windows.Window Fenster;
-        public OverlayFenster Hilfe;
-    }
-
     /// <summary>
     /// JsonSerializer keeps property names as written by default, so these lowercase names become
     /// the keys in staedte.json.

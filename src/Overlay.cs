@@ -1296,3 +1296,11 @@ public class Overlay
         foreach (Modul m in module.Values) m.Fenster.Close();
     }
 }
+
+public class Modul
+{
+    public string Name;
+    public string Anker;
+    public System.Windows.Window Fenster;
+    public OverlayFenster Hilfe;
+}
