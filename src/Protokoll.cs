@@ -9,7 +9,7 @@ namespace Ets2Overlay;
 /// <summary>Fehler-Protokoll unter Einstellungen.Ordner.</summary>
 public static class Protokoll
 {
-    public static string Datei => Path.Combine(Einstellungen.Ordner, "fehler.log");
+    private static string Datei => Path.Combine(Einstellungen.Ordner, "fehler.log");
 
     public static void Fehler(Exception ex)
     {

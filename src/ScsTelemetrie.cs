@@ -16,7 +16,7 @@ public class ScsTelemetrie
 {
     private const string SpeicherName = @"Local\SCSTelemetry";
     /// <summary>Größe des Speicherblocks; alle gelesenen Offsets liegen darin.</summary>
-    public const int Groesse = 32 * 1024;
+    private const int Groesse = 32 * 1024;
 
     private readonly byte[] puffer = new byte[Groesse];
     /// <summary>

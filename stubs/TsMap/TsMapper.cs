@@ -35,7 +35,7 @@ namespace TsMap
     /// <summary>Stand-in: reads the map items of a game folder (see the file header).</summary>
     public class TsMapper
     {
-        public const string Datei = "tsmap.txt";
+        private const string Datei = "tsmap.txt";
 
         private readonly string spielOrdner;
 
