@@ -28,10 +28,10 @@ public class KartenSpur
     /// <summary>Neue Position; alle paar Meter ein Spurpunkt, nach einem Sprung eine neue Spur.</summary>
     public void Punkt(double wx, double wz)
     {
-        if (Math.Sqrt((wx - x) * (wx - x) + (wz - z) * (wz - z)) > Sprung) spur.Clear();
+        var p = new Point(wx, wz);
+        if ((p - new Point(x, z)).Length > Sprung) spur.Clear();
         x = wx;
         z = wz;
-        var p = new Point(wx, wz);
         if (spur.Count == 0 || (p - spur[^1]).Length >= Abstand) spur.Add(p);
         if (spur.Count > MaxPunkte) spur.RemoveAt(0);
     }
