@@ -177,8 +177,8 @@ public class Hauptfenster
             e.Cancel = true;                  // Fenster schließen = im Hintergrund weiterlaufen
             Fenster.Hide();
             // Hiding also ends the test picture, so the overlay goes back to live data while the
-            // window is not visible.
-            if (overlay.Tele.Demo) overlay.Tele.Demo = false;
+            // window is not visible; Anzeigen shows that when Zeigen brings the window back.
+            if (overlay.Tele.Demo) { overlay.Tele.Demo = false; Anzeigen(); }
         };
 
         // Spielordner automatisch suchen, wenn noch keiner eingetragen ist.

@@ -8,6 +8,7 @@
  */
 using System.Reflection;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Threading;
 
 namespace Ets2Overlay;
@@ -38,6 +39,8 @@ public static class Programm
         if (args.Length == 2 && args[0] == "--vorschau")
         {
             tele.Demo = true;
+            // Wie beim Knopf "Testbild zeigen": das Testbild schaltet das Overlay an (nicht gespeichert).
+            einst.OverlayAn = true;
             var bild = new Overlay(einst, tele, vorschau: true);
             bild.Aktualisieren();
             // Let the windows lay out before they are drawn.
@@ -51,8 +54,14 @@ public static class Programm
         var fenster = new Hauptfenster(einst, overlay);
 
         // Strg+Umschalt+F8 (Id 1): nur Cockpit; nochmal gedrückt kommen Leiste, Auftrag und Navi
-        // wieder so, wie sie waren.
+        // wieder so, wie sie waren. Gesetzt über die Haken im Fenster, damit sie zur Einstellung
+        // passen; ihre Handler speichern und wenden an.
         (bool Leiste, bool Auftrag, bool Navi)? gemerkt = null;
+        void Haken(bool leiste, bool auftrag, bool navi)
+        {
+            foreach (var (name, an) in new[] { ("CLeiste", leiste), ("CAuftrag", auftrag), ("CNavi", navi) })
+                ((CheckBox)fenster.Fenster.FindName(name)).IsChecked = an;
+        }
         overlay.TasteGedrueckt += id =>
         {
             if (id == 2) { fenster.UmschaltenAnAus(); return; }
@@ -60,16 +69,13 @@ public static class Programm
             if (einst.Leiste || einst.Auftrag || einst.Navi)
             {
                 gemerkt = (einst.Leiste, einst.Auftrag, einst.Navi);
-                einst.Leiste = einst.Auftrag = einst.Navi = false;
+                Haken(false, false, false);
             }
             else if (gemerkt is var (leiste, auftrag, navi))
             {
-                (einst.Leiste, einst.Auftrag, einst.Navi) = (leiste, auftrag, navi);
+                Haken(leiste, auftrag, navi);
                 gemerkt = null;
             }
-            einst.Speichern();
-            overlay.EinstellungenAnwenden();
-            fenster.Anzeigen();
         };
 
         // Symbol unten rechts in der Taskleiste
