@@ -389,8 +389,7 @@ public class Overlay
             // The windows use SizeToContent, so their size changes whenever text or scale changes.
             // Re-running Positionieren on each change keeps the bar centred and the corner windows
             // on their edges.
-            var mm = f;
-            f.Fenster.SizeChanged += (_, _) => Positionieren(mm);
+            f.Fenster.SizeChanged += (_, _) => Positionieren(f);
         }
 
         var leiste = module["leiste"].Hilfe!;
@@ -549,11 +548,10 @@ public class Overlay
         for (var i = 0; i < liste.Count; i++)
             stops.Add(new GradientStop(umwandeln(liste[i]), (double)i / (liste.Count - 1)));
 
-        var b = new LinearGradientBrush(stops, new Point(0, 0.5), new Point(1, 0.5))
+        return new LinearGradientBrush(stops, new Point(0, 0.5), new Point(1, 0.5))
         {
             RelativeTransform = verlaufDrehung,
         };
-        return b;
     }
 
     public void FarbenAnwenden()
@@ -1100,7 +1098,7 @@ public class Overlay
         // The highest of the five values is shown. 0.123 gives "12 %" in yellow, and 0.2 or more
         // is red.
         double schaden = new[] { 1036, 1040, 1044, 1048, 1052 }
-            .Max(o => (double)t.F(o));
+            .Max(o => t.F(o));
         Text("CSchaden", (schaden * 100).ToString("0") + " %");
         TB("CSchaden").Foreground = schaden >= 0.2 ? Rot : schaden >= 0.08 ? Gelb : Weiß;
 
