@@ -452,11 +452,11 @@ public class Hauptfenster
         // No valid colours gives a transparent brush, and one gives a solid brush.
         if (farben.Count == 0) return System.Windows.Media.Brushes.Transparent;
         if (farben.Count == 1) return new System.Windows.Media.SolidColorBrush(farben[0]);
-        var z = new System.Windows.Media.GradientStopCollection();
+        var stops = new System.Windows.Media.GradientStopCollection();
         // Stops are spread evenly from 0 to 1: three colours sit at offsets 0, 0.5 and 1.
-        for (var i = 0; i < farben.Count; i++) z.Add(new System.Windows.Media.GradientStop(farben[i], i / (double)(farben.Count - 1)));
+        for (var i = 0; i < farben.Count; i++) stops.Add(new System.Windows.Media.GradientStop(farben[i], i / (double)(farben.Count - 1)));
         // An angle of 0 runs the gradient horizontally from left to right.
-        return new System.Windows.Media.LinearGradientBrush(z, 0);
+        return new System.Windows.Media.LinearGradientBrush(stops, 0);
     }
 
     /// <summary>
@@ -474,12 +474,12 @@ public class Hauptfenster
                 Padding = new Thickness(10, 6, 12, 6),
                 FontWeight = FontWeights.Normal,
             };
-            var haken = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var inhalt = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             // Swatch uses the same brush logic as the live preview, so a preset looks the same
             // before and after it is chosen.
-            haken.Children.Add(new Border { Width = 26, Height = 14, CornerRadius = new CornerRadius(4), Background = VorschauPinsel(farben), Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center });
-            haken.Children.Add(new TextBlock { Text = name, VerticalAlignment = VerticalAlignment.Center });
-            knopf.Content = haken;
+            inhalt.Children.Add(new Border { Width = 26, Height = 14, CornerRadius = new CornerRadius(4), Background = VorschauPinsel(farben), Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center });
+            inhalt.Children.Add(new TextBlock { Text = name, VerticalAlignment = VerticalAlignment.Center });
+            knopf.Content = inhalt;
             knopf.Click += (_, _) =>
             {
                 // ToList makes a separate list, so later edits to einst.Farben through the colour

@@ -83,11 +83,11 @@ namespace Ets2Overlay
                 // The map bounds get a 500 m margin on each side. For example, minX -1000 and maxX
                 // 5000 give x0 = -1500 and a span of 7000, so there are ceil(7000 / 2048) = 4
                 // columns.
-                float x0 = mapper.minX - 500, zMin = mapper.minZ - 500, groesse = 2048;
+                float x0 = mapper.minX - 500, z0 = mapper.minZ - 500, groesse = 2048;
                 int nx = (int)Math.Ceiling((mapper.maxX + 500 - x0) / groesse);
-                int nz = (int)Math.Ceiling((mapper.maxZ + 500 - zMin) / groesse);
+                int nz = (int)Math.Ceiling((mapper.maxZ + 500 - z0) / groesse);
 
-                var layout = new MapPalette
+                var palette = new MapPalette
                 {
                     Background            = new SolidBrush(Color.FromArgb(0, 0, 0, 0)),
                     Road                  = new SolidBrush(Color.FromArgb(255, 132, 138, 148)),
@@ -116,7 +116,7 @@ namespace Ets2Overlay
                             // by 2048 m.
                             using (Graphics gfx = Graphics.FromImage(kachel))
                                 zeichner.Render(gfx, new Rectangle(0, 0, Kachel, Kachel), Mpp / 16,
-                                    new PointF(x0 + kx * groesse, zMin + kz * groesse), layout, flags);
+                                    new PointF(x0 + kx * groesse, z0 + kz * groesse), palette, flags);
 
                             // Kacheln ohne bemalten Pixel werden nicht gespeichert
                             if (!IstLeer(kachel))
@@ -138,7 +138,7 @@ namespace Ets2Overlay
                 // erstellt stores local time as formatted text, not as a date value.
                 var info = new KartenInfo
                 {
-                    x0 = x0, z0 = zMin, mpp = Mpp, kachel = Kachel,
+                    x0 = x0, z0 = z0, mpp = Mpp, kachel = Kachel,
                     erstellt = DateTime.Now.ToString("dd.MM.yyyy HH:mm")
                 };
                 File.WriteAllText(Path.Combine(temp, "karte.json"),

@@ -707,13 +707,13 @@ public class Overlay
     {
         double s = anker == "oben" ? skalaOben : skalaUnten;
         double rand = 24 * s;
-        double x = flaeche.X, y = flaeche.Y, binX = flaeche.Width, binY = flaeche.Height;
+        double x = flaeche.X, y = flaeche.Y, breite = flaeche.Width, hoehe = flaeche.Height;
         return anker switch
         {
-            "oben" => new Point(x + (binX - w) / 2, y - rand),
-            "untenlinks" => new Point(x - rand + 22 * s, y + binY - h + rand - 22 * s),
-            "unten" => new Point(x + (binX - w) / 2, y + binY - h + rand - 6 * s),
-            _ => new Point(x + binX - w + rand - 22 * s, y + binY - h + rand - 22 * s),
+            "oben" => new Point(x + (breite - w) / 2, y - rand),
+            "untenlinks" => new Point(x - rand + 22 * s, y + hoehe - h + rand - 22 * s),
+            "unten" => new Point(x + (breite - w) / 2, y + hoehe - h + rand - 6 * s),
+            _ => new Point(x + breite - w + rand - 22 * s, y + hoehe - h + rand - 22 * s),
         };
     }
 
@@ -1061,11 +1061,11 @@ public class Overlay
             : Geometry.Empty;
         E<Path>("DrehzahlBogen").Stroke = drehzMax > 0 && drehzahl / drehzMax > 0.85 ? Rot : Weiß;
 
-        int gear = t.Int(508);
+        int gang = t.Int(508);
         bool automatik = t.S(3196, 16) is "automatic" or "arcade";
         // 0 shows "N" and −2 shows "R2". A forward gear gets a "D" prefix for the automatic and
         // arcade modes, so 7 becomes "D7".
-        Text("Gang", gear <= 0 ? (gear < 0 ? "R" + Math.Abs(gear) : "N") : automatik ? "D" + gear : gear.ToString());
+        Text("Gang", gang <= 0 ? (gang < 0 ? "R" + Math.Abs(gang) : "N") : automatik ? "D" + gang : gang.ToString());
 
         double tankL = t.F(704);
         // An empty or zero capacity gives a fill of 0 instead of dividing by zero.
