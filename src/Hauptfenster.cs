@@ -342,7 +342,7 @@ public class Hauptfenster
     {
         // Refuses while the game runs, because the game holds the plugin file locked and copying
         // over it would fail.
-        if (Telemetrie_SpielLaeuft())
+        if (ScsTelemetrie.SpielLaeuft())
         {
             MessageBox.Show(Fenster, "Bitte ETS2 zuerst schließen – solange das Spiel läuft, ist die Plugin-Datei gesperrt.", "ETS2 Overlay");
             return;
@@ -389,11 +389,6 @@ public class Hauptfenster
         // attempt.
         Anzeigen();
     }
-
-    /// <summary>
-    /// Thin wrapper so the plugin flow can ask whether the game is running.
-    /// </summary>
-    private static bool Telemetrie_SpielLaeuft() => ScsTelemetrie.SpielLaeuft();
 
     /// <summary>
     /// Builds the minimap road map from the game files on a background thread, shows progress, and
